@@ -3,7 +3,7 @@
  * so the staging, extract and backup folders live under Updates inside the install folder. Steps
  * run strictly in sequence and share the fields set in the constructor. Progress moves in fixed
  * stages, with the download stage filling 5 to 30. Any exception jumps to one handler, which logs
- * it, copies the backup back and closes the window.
+ * it, copies back the backup this run made, if any, and closes the window.
  */
 using System.Diagnostics;
 using System.IO.Compression;
@@ -53,13 +53,14 @@ public class MainForm : Form
         string extractDir = Path.Combine(stagingDir, "extracted");
 
         string backupDir = Path.Combine(updatesDir, "backup");
-
-        Directory.CreateDirectory(stagingDir);
+        bool backupMade = false;
 
         string zipPath = Path.Combine(stagingDir, "update.zip");
 
         try
         {
+            Directory.CreateDirectory(stagingDir);
+
             progressBar.Value = 5;
             statusLabel.Text = "Downloading update...";
             await DownloadFileAsync(_downloadUrl, zipPath);
@@ -92,6 +93,7 @@ public class MainForm : Form
                 Directory.Delete(backupDir, true);
 
             CopyDirectory(appDir, backupDir);
+            backupMade = true;
 
             progressBar.Value = 70;
             statusLabel.Text = "Installing update...";
@@ -125,9 +127,9 @@ public class MainForm : Form
 
             try
             {
-                // Copies the backup over the install folder, overwriting files the failed install
-                // replaced.
-                if (Directory.Exists(backupDir))
+                // Copies this run's backup over the install folder, overwriting files the failed
+                // install replaced; a backup left by an earlier update is older than the install.
+                if (backupMade)
                     CopyDirectory(backupDir, appDir);
             }
             catch (Exception restoreEx)

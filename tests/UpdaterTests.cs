@@ -50,9 +50,12 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void FailureIsLoggedAndBackupRestored()
     {
-        // A wrong hash stops the update before anything is installed.
+        // A wrong hash stops the update before anything is installed, and the backup an earlier
+        // update left is not copied back.
         string exe = Install("hash", runnable: true);
         string app = Path.GetDirectoryName(exe)!;
+        Directory.CreateDirectory(Path.Combine(app, "Updates", "backup"));
+        File.WriteAllText(Path.Combine(app, "Updates", "backup", "app.txt"), "v0");
         long logLength = LogLength();
 
         Update(exe, wrongHash: true);
